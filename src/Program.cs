@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+
+namespace i21Launcher
+{
+    class Program
+    {
+        private static ManualResetEvent _resetEvent = new ManualResetEvent(false);
+        static void Main(string[] args)
+        {
+            if (args.Length == 1)
+            {
+                if (args[0].IndexOf("%7C%5E%7C") > -1)
+                {
+                    args = args[0].Split(new string[] { "%7C%5E%7C" }, StringSplitOptions.RemoveEmptyEntries);
+                }
+                else if (args[0].IndexOf("|^|") > -1)
+                {
+                    args = args[0].Split(new string[] { "|^|" }, StringSplitOptions.RemoveEmptyEntries);
+                }
+
+                for(int i = 0; i<args.Length; i++)
+                {
+                    args[i] = Methods.NormalizePath(args[i]);
+                }
+            }
+            try
+            {
+                // act as a Custom Url Launcher and get i21 protocol.
+                string serverURL = "";
+                if(args.Length > 0)
+                {
+                    if (args[0].ToString().ToLower().StartsWith("i21launcher:"))
+                    {
+                        args[0] = args[0].ToString().Remove(0, 12);
+                    }
+                }
+
+                if(args.Length > 3)
+                {
+                    if (args[0].ToString().ToLower() == "cleanupactivescreens")
+                    {
+                        ActiveScreenManager downloader = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        if (args[3] != null)
+                        {
+                            string[] processIds = args[3].Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                            downloader.CleanUpActiveScreens(args[1].ToString(), processIds);
+                        }
+
+                        return;
+                    }
+                    if (args[0].Trim().ToString().ToLower() == "srprinting")
+                    {
+                        string status = "OpenWindowsApp";
+                        string scrollFrom = args.Length > 1 ? args[2].ToString() : "";
+                        string screenTitle = args.Length > 2 ? args[3].ToString() : "";
+
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = scrollFrom + " " + screenTitle, strStatus = status } };
+                        manager.Execute();
+                        return;
+                    }
+                    
+                    serverURL = args[3].ToString();
+                }
+                else if(args.Length > 1)
+                {
+                    if (args[0].ToString().ToLower() == "getacuversion")
+                    {
+                        ActiveScreenManager downloader = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        downloader.GetAcuVersion(args[1].ToString());
+                        return;
+                    }
+                    if (args[0].ToString().ToLower() == "checkdirectprint")
+                    {
+                        ActiveScreenManager downloader = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        downloader.CheckDirectPrint(args[1].ToString());
+                        return;
+                    }
+                    if (args[0].ToString().ToLower() == "launchapp")
+                    {
+                        string status = "OpenWindowsApp";
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = args.Length > 2 ? Methods.CleanWebParam(args[2].ToString()) : "", strStatus = status } };
+                        manager.Execute();
+                        return;
+                    }
+                }
+
+                if (args.Length > 4)
+                {
+                    string[] processIds = args[5].ToString().Split(',');
+                    int processId = 0;
+                    string status = processIds.Length > 1 ? "Close" : (processIds[0] == "0" ? "Open" : "Activate");
+
+                    foreach (string item in processIds)
+                    {
+                        int.TryParse(item, out processId);
+
+                        ActiveScreenManager manager = new ActiveScreenManager()
+                        {
+                            ActiveScreen = new ActiveScreen()
+                            {
+                                strMacAddress = Methods.GetMacAddress(),
+                                strMachineName = Environment.MachineName,
+                                strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[0].ToString()) : "",
+                                strMenuName = args.Length > 2 ? Methods.CleanWebParam(args[2].ToString()) : "",
+                                strParameters = args.Length > 1 ? Methods.CleanWebParam(args[1].ToString()) : "",
+                                strToken = args.Length > 3 ? Methods.CleanWebParam(args[4].ToString()) : "",
+                                intProcessId = processId,
+                                strStatus = status
+                            },
+                            ServerUrl = serverURL
+                        };
+
+                        manager.Execute();
+
+                    }
+
+                    if (status == "Close")
+                    {
+                        System.Environment.Exit(0);
+                    }
+                     
+                    _resetEvent.WaitOne();
+                }
+            }
+            catch (Exception e)
+            {
+                //write to event log
+                EventLog.WriteEntry("i21Launcher", e.Message);
+            }
+        }
+
+        
+    }
+}
