@@ -94,7 +94,7 @@ namespace i21Launcher
             }
             catch (Exception e)
             {
-                if (e.Message.ToString().Contains("was not found"))
+                if (e.Message.ToString().Contains("was not found") || e.Message.ToString().Contains("Can't find process"))
                 {
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Format("{0}/api/activescreen/{1}", ServerUrl, "removeinactivescreen"));
                     httpWebRequest.Method = "POST";
@@ -238,7 +238,7 @@ namespace i21Launcher
                 }
                 catch(Exception e)
                 {
-                    if(e.Message.ToLower().Contains("is not running"))
+                    if(e.Message.ToLower().Contains("is not running") || e.Message.ToLower().Contains("can't find process"))
                     {
                         pidToUpdate += processId.ToString() + ";";
                     }
