@@ -39,7 +39,7 @@ namespace i21Launcher.Tests
             foreach (var p in started.Where(p => !p.HasExited)) p.Kill();
         }
 
-        Process Start(string file, string arguments, bool redirect = false, string dir = null, string eventLog = null)
+        Process Start(string file, string arguments, bool redirect = false, string eventLog = null)
         {
             var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = redirect };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -51,7 +51,7 @@ namespace i21Launcher.Tests
 
         Process Launch(string arguments, string dir = null, string eventLog = null)
         {
-            return Start("mono", Path.Combine(dir ?? Bin, "i21Launcher.exe") + " " + arguments, false, dir, eventLog);
+            return Start("mono", Path.Combine(dir ?? Bin, "i21Launcher.exe") + " " + arguments, false, eventLog);
         }
 
         int Run(string arguments, string dir = null, string eventLog = null)
