@@ -39,18 +39,19 @@ namespace ActiveScreenServer
             switch (call)
             {
                 case "POST postactivescreens":
-                    foreach (var screen in Read<List<ActiveScreen>>(request)) screens[Key(screen)] = screen;
+                    foreach (var screen in Read<List<ActiveScreen>>(request)) screens[Key(screen.strMachineName, screen.intProcessId)] = screen;
                     return true;
                 case "DELETE deleteactivescreens":
-                    foreach (var screen in Read<List<ActiveScreen>>(request)) screens.Remove(Key(screen));
+                    foreach (var screen in Read<List<ActiveScreen>>(request)) screens.Remove(Key(screen.strMachineName, screen.intProcessId));
                     return true;
                 case "POST removeinactivescreen":
-                    screens.Remove(Key(Read<ActiveScreen>(request)));
+                    var inactive = Read<ActiveScreen>(request);
+                    screens.Remove(Key(inactive.strMachineName, inactive.intProcessId));
                     return true;
                 case "POST cleanupactivescreens":
                     var cleanup = Read<ActiveScreen>(request);
                     foreach (string id in cleanup.strProcessName.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-                        screens.Remove(cleanup.strMachineName + "/" + id);
+                        screens.Remove(Key(cleanup.strMachineName, id));
                     return true;
                 case "POST getthinclientversion":
                     var version = Read<ActiveScreen>(request);
@@ -69,9 +70,9 @@ namespace ActiveScreenServer
             return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(request.InputStream);
         }
 
-        static string Key(ActiveScreen screen)
+        static string Key(string machineName, object processId)
         {
-            return screen.strMachineName + "/" + screen.intProcessId;
+            return machineName + "/" + processId;
         }
 
         static string Held()
