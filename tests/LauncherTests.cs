@@ -20,6 +20,7 @@ namespace i21Launcher.Tests
         readonly List<Process> started = new List<Process>();
         readonly List<string> lines = new List<string>();
         readonly string url;
+        readonly string serverAndToken;
         int probes;
 
         public LauncherTests()
@@ -28,6 +29,7 @@ namespace i21Launcher.Tests
             free.Start();
             url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            serverAndToken = url + " \"" + Token + "\"";
             var server = Start("mono", Path.Combine(Bin, "ActiveScreenServer.exe") + " " + url + "/", true);
             server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             server.BeginOutputReadLine();
@@ -129,7 +131,7 @@ namespace i21Launcher.Tests
         [Fact]
         public void OpenScreen_PostsTheScreenAndDeletesItWhenTheProgramExits()
         {
-            OpensAndClosesScreen("/bin/sleep 30 My%20Menu " + url + " \"" + Token + "\" 0", "My Menu");
+            OpensAndClosesScreen("/bin/sleep 30 My%20Menu " + serverAndToken + " 0", "My Menu");
         }
 
         [Fact]
@@ -146,8 +148,8 @@ namespace i21Launcher.Tests
             int ended = EndedId();
             Seed(running.Id, ended);
 
-            Assert.Equal(0, Run("x y Menu " + url + " \"" + Token + "\" " + running.Id));
-            Assert.Equal(0, Run("x y Menu " + url + " \"" + Token + "\" " + ended));
+            Assert.Equal(0, Run("x y Menu " + serverAndToken + " " + running.Id));
+            Assert.Equal(0, Run("x y Menu " + serverAndToken + " " + ended));
 
             string held = Held();
             Assert.Contains(Screen(running.Id), held);
@@ -173,7 +175,7 @@ namespace i21Launcher.Tests
             int ended = EndedId();
             Seed(thinClient.Id, other.Id, ended);
 
-            Assert.Equal(0, Run("cleanupactivescreens " + url + " \"" + Token + "\" \"" + thinClient.Id + ";" + other.Id + ";" + ended + ";\""));
+            Assert.Equal(0, Run("cleanupactivescreens " + serverAndToken + " \"" + thinClient.Id + ";" + other.Id + ";" + ended + ";\""));
 
             string held = Held();
             Assert.Contains(Screen(thinClient.Id), held);
@@ -185,11 +187,11 @@ namespace i21Launcher.Tests
         public void GetAcuVersion_SendsTheThinClientsVersionOrLogsWhyNot()
         {
             string eventLog = TempDir();
-            Assert.Equal(0, Run("getacuversion " + url + " \"" + Token + "\"", CopyOfLauncher(), eventLog));
+            Assert.Equal(0, Run("getacuversion " + serverAndToken, CopyOfLauncher(), eventLog));
             Assert.Contains("versions []", Held());
             Assert.Contains(Directory.GetFiles(eventLog, "*", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("acuthin.exe"));
 
-            Assert.Equal(0, Run("getacuversion " + url + " \"" + Token + "\""));
+            Assert.Equal(0, Run("getacuversion " + serverAndToken));
             Assert.Contains("versions [alice: acuthin 10.2.1, launcher 1.0.0.0]", Held());
         }
 
@@ -199,10 +201,10 @@ namespace i21Launcher.Tests
             string dir = CopyOfLauncher();
             Directory.CreateDirectory(Path.Combine(dir, "Reports"));
             File.Copy(Path.Combine(Bin, "i21Launcher.exe"), Path.Combine(dir, "Reports", "i21DirectPrinting.exe"));
-            Assert.Equal(0, Run("checkdirectprint " + url + " \"" + Token + "\"", dir));
+            Assert.Equal(0, Run("checkdirectprint " + serverAndToken, dir));
             Assert.Contains("conflicts []", Held());
 
-            Assert.Equal(0, Run("checkdirectprint " + url + " \"" + Token + "\""));
+            Assert.Equal(0, Run("checkdirectprint " + serverAndToken));
             Assert.Contains("conflicts [alice: direct printing 0.0.0.0, launcher 1.0.0.0]", Held());
         }
 
