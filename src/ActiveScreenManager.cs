@@ -20,6 +20,8 @@ namespace i21Launcher
         }
         public string ServerUrl { get; set; }
         public ActiveScreen ActiveScreen { get; set; }
+        // Set when a web page named the program through the custom URL: the program must then be inside this folder.
+        public string ProgramFolder { get; set; }
 
         public void Execute()
         {
@@ -60,7 +62,11 @@ namespace i21Launcher
             {
                 System.Diagnostics.Process p = new System.Diagnostics.Process();
 
-                p.StartInfo.FileName = ActiveScreen.strProcessName;
+                p.StartInfo.FileName = ProgramFolder == null ? ActiveScreen.strProcessName : Path.GetFullPath(Path.Combine(ProgramFolder, ActiveScreen.strProcessName));
+                if (ProgramFolder != null && !p.StartInfo.FileName.StartsWith(ProgramFolder, StringComparison.OrdinalIgnoreCase))
+                {
+                    Environment.Exit(0);
+                }
                 p.StartInfo.Arguments = ActiveScreen.strParameters.Replace("$$", "\"");
                 p.EnableRaisingEvents = true;
                 if (p.Start())

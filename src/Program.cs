@@ -10,6 +10,7 @@ namespace i21Launcher
         private static ManualResetEvent _resetEvent = new ManualResetEvent(false);
         static void Main(string[] args)
         {
+            string programFolder = args.Length == 1 ? AppDomain.CurrentDomain.BaseDirectory : null;
             if (args.Length == 1)
             {
                 if (args[0].IndexOf("%7C%5E%7C") > -1)
@@ -57,7 +58,7 @@ namespace i21Launcher
                         string scrollFrom = args.Length > 1 ? args[2].ToString() : "";
                         string screenTitle = args.Length > 2 ? args[3].ToString() : "";
 
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = scrollFrom + " " + screenTitle, strStatus = status } };
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = scrollFrom + " " + screenTitle, strStatus = status }, ProgramFolder = programFolder };
                         manager.Execute();
                         return;
                     }
@@ -81,7 +82,7 @@ namespace i21Launcher
                     if (args[0].ToString().ToLower() == "launchapp")
                     {
                         string status = "OpenWindowsApp";
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = args.Length > 2 ? Methods.CleanWebParam(args[2].ToString()) : "", strStatus = status } };
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = args.Length > 2 ? Methods.CleanWebParam(args[2].ToString()) : "", strStatus = status }, ProgramFolder = programFolder };
                         manager.Execute();
                         return;
                     }
@@ -110,7 +111,8 @@ namespace i21Launcher
                                 intProcessId = processId,
                                 strStatus = status
                             },
-                            ServerUrl = serverURL
+                            ServerUrl = serverURL,
+                            ProgramFolder = programFolder
                         };
 
                         manager.Execute();

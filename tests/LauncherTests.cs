@@ -117,9 +117,9 @@ namespace i21Launcher.Tests
             return dir;
         }
 
-        void OpensAndClosesScreen(string arguments, string menu)
+        void OpensAndClosesScreen(string arguments, string menu, string dir = null)
         {
-            var launcher = Launch(arguments);
+            var launcher = Launch(arguments, dir);
             var open = Regex.Match(WaitFor("postactivescreens"), Regex.Escape(Environment.MachineName) + @"/(\d+) Open user alice menu " + Regex.Escape(menu) + " mac ");
             Assert.True(open.Success, "the server holds no open screen with menu " + menu);
             Process.GetProcessById(int.Parse(open.Groups[1].Value)).Kill();
@@ -135,10 +135,15 @@ namespace i21Launcher.Tests
         }
 
         [Fact]
-        public void CustomUrl_SplitsTheValuesAndTurnsEscapedBackslashesBack()
+        public void CustomUrl_SplitsTheValuesAndStartsOnlyProgramsInTheLaunchersFolder()
         {
-            string values = string.Join("%7C%5E%7C", "/bin/sleep", "30", "Sales%5CMy%20Menu", url, Token.Replace(" ", "%20"), "0");
-            OpensAndClosesScreen("i21launcher:" + values, "Sales\\My Menu");
+            string values = string.Join("%7C%5E%7C", "30", "Sales%5CMy%20Menu", url, Token.Replace(" ", "%20"), "0");
+            string dir = CopyOfLauncher();
+            File.Copy("/bin/sleep", Path.Combine(dir, "sleep"));
+            OpensAndClosesScreen("i21launcher:sleep%7C%5E%7C" + values, "Sales\\My Menu", dir);
+
+            Assert.Equal(0, Run("i21launcher:/bin/sleep%7C%5E%7C" + values, dir));
+            Assert.Contains("screens []", Held());
         }
 
         [Fact]
