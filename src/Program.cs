@@ -88,7 +88,7 @@ namespace i21Launcher
                     }
                 }
 
-                if (args.Length > 4)
+                if (args.Length > 5)
                 {
                     string[] processIds = args[5].ToString().Split(',');
                     int processId = 0;
