@@ -69,11 +69,11 @@ namespace i21Launcher
                 }
                 p.StartInfo.Arguments = ActiveScreen.strParameters.Replace("$$", "\"");
                 p.EnableRaisingEvents = true;
+                p.Exited += new EventHandler(OnProcessExited);
                 if (p.Start())
                 {
                     
                     ActiveScreen.intProcessId = p.Id;
-                    p.Exited += new EventHandler(OnProcessExited);
                     p.WaitForInputIdle(1000);
                     if (isOrigin)
                     {
