@@ -138,10 +138,12 @@ namespace i21Launcher
         {
             try
             {
-                Process p = Process.GetProcessById(ActiveScreen.intProcessId);
-                if (p != null)
+                using (Process p = Process.GetProcessById(ActiveScreen.intProcessId))
                 {
-                    p.Kill();
+                    if (p != null)
+                    {
+                        p.Kill();
+                    }
                 }
             }
             catch { }
@@ -236,10 +238,12 @@ namespace i21Launcher
 
                 try
                 {
-                    Process p = Process.GetProcessById(processId);
-                    if (p != null && p.ProcessName != "acuthin")
+                    using (Process p = Process.GetProcessById(processId))
                     {
-                        pidToUpdate += processId.ToString() + ";";
+                        if (p != null && p.ProcessName != "acuthin")
+                        {
+                            pidToUpdate += processId.ToString() + ";";
+                        }
                     }
                 }
                 catch(Exception e)
