@@ -43,11 +43,11 @@ namespace i21Launcher
                 {
                     if (args[0].ToString().ToLower() == "cleanupactivescreens")
                     {
-                        ActiveScreenManager downloader = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
                         if (args[3] != null)
                         {
                             string[] processIds = args[3].Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                            downloader.CleanUpActiveScreens(args[1].ToString(), processIds);
+                            manager.CleanUpActiveScreens(args[1].ToString(), processIds);
                         }
 
                         return;
@@ -69,14 +69,14 @@ namespace i21Launcher
                 {
                     if (args[0].ToString().ToLower() == "getacuversion")
                     {
-                        ActiveScreenManager downloader = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
-                        downloader.GetAcuVersion(args[1].ToString());
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        manager.GetAcuVersion(args[1].ToString());
                         return;
                     }
                     if (args[0].ToString().ToLower() == "checkdirectprint")
                     {
-                        ActiveScreenManager downloader = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
-                        downloader.CheckDirectPrint(args[1].ToString());
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        manager.CheckDirectPrint(args[1].ToString());
                         return;
                     }
                     if (args[0].ToString().ToLower() == "launchapp")
