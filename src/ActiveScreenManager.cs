@@ -100,7 +100,7 @@ namespace i21Launcher
             }
             catch (Exception e)
             {
-                if (e.Message.ToString().Contains("was not found") || e.Message.ToString().Contains("Can't find process"))
+                if (e.Message.Contains("was not found") || e.Message.Contains("Can't find process"))
                 {
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Format("{0}/api/activescreen/{1}", ServerUrl, "removeinactivescreen"));
                     httpWebRequest.Method = "POST";

@@ -33,56 +33,56 @@ namespace i21Launcher
                 string serverURL = "";
                 if(args.Length > 0)
                 {
-                    if (args[0].ToString().ToLower().StartsWith("i21launcher:"))
+                    if (args[0].ToLower().StartsWith("i21launcher:"))
                     {
-                        args[0] = args[0].ToString().Remove(0, 12);
+                        args[0] = args[0].Remove(0, 12);
                     }
                 }
 
                 if(args.Length > 3)
                 {
-                    if (args[0].ToString().ToLower() == "cleanupactivescreens")
+                    if (args[0].ToLower() == "cleanupactivescreens")
                     {
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2] : "" } };
                         if (args[3] != null)
                         {
                             string[] processIds = args[3].Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                            manager.CleanUpActiveScreens(args[1].ToString(), processIds);
+                            manager.CleanUpActiveScreens(args[1], processIds);
                         }
 
                         return;
                     }
-                    if (args[0].Trim().ToString().ToLower() == "srprinting")
+                    if (args[0].Trim().ToLower() == "srprinting")
                     {
                         string status = "OpenWindowsApp";
-                        string scrollFrom = args.Length > 1 ? args[2].ToString() : "";
-                        string screenTitle = args.Length > 2 ? args[3].ToString() : "";
+                        string scrollFrom = args.Length > 1 ? args[2] : "";
+                        string screenTitle = args.Length > 2 ? args[3] : "";
 
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = scrollFrom + " " + screenTitle, strStatus = status }, ProgramFolder = programFolder };
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1]) : "", strParameters = scrollFrom + " " + screenTitle, strStatus = status }, ProgramFolder = programFolder };
                         manager.Execute();
                         return;
                     }
                     
-                    serverURL = args[3].ToString();
+                    serverURL = args[3];
                 }
                 else if(args.Length > 1)
                 {
-                    if (args[0].ToString().ToLower() == "getacuversion")
+                    if (args[0].ToLower() == "getacuversion")
                     {
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
-                        manager.GetAcuVersion(args[1].ToString());
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2] : "" } };
+                        manager.GetAcuVersion(args[1]);
                         return;
                     }
-                    if (args[0].ToString().ToLower() == "checkdirectprint")
+                    if (args[0].ToLower() == "checkdirectprint")
                     {
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2].ToString() : "" } };
-                        manager.CheckDirectPrint(args[1].ToString());
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strToken = args.Length > 2 ? args[2] : "" } };
+                        manager.CheckDirectPrint(args[1]);
                         return;
                     }
-                    if (args[0].ToString().ToLower() == "launchapp")
+                    if (args[0].ToLower() == "launchapp")
                     {
                         string status = "OpenWindowsApp";
-                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1].ToString()) : "", strParameters = args.Length > 2 ? Methods.CleanWebParam(args[2].ToString()) : "", strStatus = status }, ProgramFolder = programFolder };
+                        ActiveScreenManager manager = new ActiveScreenManager() { ActiveScreen = new ActiveScreen() { strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[1]) : "", strParameters = args.Length > 2 ? Methods.CleanWebParam(args[2]) : "", strStatus = status }, ProgramFolder = programFolder };
                         manager.Execute();
                         return;
                     }
@@ -90,7 +90,7 @@ namespace i21Launcher
 
                 if (args.Length > 5)
                 {
-                    string[] processIds = args[5].ToString().Split(',');
+                    string[] processIds = args[5].Split(',');
                     int processId = 0;
                     string status = processIds.Length > 1 ? "Close" : (processIds[0] == "0" ? "Open" : "Activate");
 
@@ -104,10 +104,10 @@ namespace i21Launcher
                             {
                                 strMacAddress = Methods.GetMacAddress(),
                                 strMachineName = Environment.MachineName,
-                                strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[0].ToString()) : "",
-                                strMenuName = args.Length > 2 ? Methods.CleanWebParam(args[2].ToString()) : "",
-                                strParameters = args.Length > 1 ? Methods.CleanWebParam(args[1].ToString()) : "",
-                                strToken = args.Length > 3 ? Methods.CleanWebParam(args[4].ToString()) : "",
+                                strProcessName = args.Length > 0 ? Methods.CleanWebParam(args[0]) : "",
+                                strMenuName = args.Length > 2 ? Methods.CleanWebParam(args[2]) : "",
+                                strParameters = args.Length > 1 ? Methods.CleanWebParam(args[1]) : "",
+                                strToken = args.Length > 3 ? Methods.CleanWebParam(args[4]) : "",
                                 intProcessId = processId,
                                 strStatus = status
                             },
