@@ -62,10 +62,14 @@ namespace i21Launcher
             {
                 System.Diagnostics.Process p = new System.Diagnostics.Process();
 
-                p.StartInfo.FileName = ProgramFolder == null ? ActiveScreen.strProcessName : Path.GetFullPath(Path.Combine(ProgramFolder, ActiveScreen.strProcessName));
-                if (ProgramFolder != null && !p.StartInfo.FileName.StartsWith(ProgramFolder, StringComparison.OrdinalIgnoreCase))
+                p.StartInfo.FileName = ActiveScreen.strProcessName;
+                if (ProgramFolder != null)
                 {
-                    Environment.Exit(0);
+                    p.StartInfo.FileName = Path.GetFullPath(Path.Combine(ProgramFolder, ActiveScreen.strProcessName));
+                    if (!p.StartInfo.FileName.StartsWith(ProgramFolder, StringComparison.OrdinalIgnoreCase))
+                    {
+                        Environment.Exit(0);
+                    }
                 }
                 p.StartInfo.Arguments = ActiveScreen.strParameters.Replace("$$", "\"");
                 p.EnableRaisingEvents = true;
